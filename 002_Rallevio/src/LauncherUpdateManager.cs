@@ -93,16 +93,15 @@ public class LauncherUpdateManager : MonoBehaviour
 
         EnsureUpdaterInstalledAndUpToDate();
         // waittingForUpdater starts true and every branch of EnsureUpdaterInstalledAndUpToDate
-        // (and every exit of the install coroutine except a failed temp-ZIP delete) clears it; a
-        // branch that leaves it true stalls startup here for good.
+        // (and every exit of the install coroutine) clears it; a branch that leaves it true stalls
+        // startup here for good.
         yield return new WaitWhile(() => waittingForUpdater);
         CheckLauncherVersionForUpdate();
     }
 
     /// <summary>
-    /// Fetches the updater manifest and installs the updater when its exe is missing or carries no
-    /// product version; when both versions are known, a mismatch only logs and nothing is
-    /// reinstalled.
+    /// Fetches the updater manifest and installs the updater when its exe is missing, carries no
+    /// product version, or carries another version than the backend's.
     /// </summary>
     private void EnsureUpdaterInstalledAndUpToDate()
     {
@@ -149,7 +148,7 @@ public class LauncherUpdateManager : MonoBehaviour
                     else
                     {
                         UnityEngine.Debug.LogError("LauncherUpdater version on database is higher, so do try to update LauncherUpdater");
-                        waittingForUpdater = false;
+                        StartCoroutine(InstallMelvoVexInAppData(manifest.url, manifest.sha256));
                     }
                 }
                 else
@@ -192,8 +191,7 @@ public class LauncherUpdateManager : MonoBehaviour
         try
         {
             // A stale ZIP from an earlier run is removed first so the download and hash check only
-            // ever see this run's bytes. If it cannot be removed the coroutine ends without
-            // clearing waittingForUpdater.
+            // ever see this run's bytes.
             if (File.Exists(temporaryZipPath))
             {
                 File.Delete(temporaryZipPath);
@@ -203,6 +201,7 @@ public class LauncherUpdateManager : MonoBehaviour
         {
             UnityEngine.Debug.LogError(string.Format("Could not remove old temporary LauncherUpdater ZIP: {0}", ex));
             launcherUpdaterPanel.SetActive(false);
+            waittingForUpdater = false;
             yield break;
         }
 
