@@ -73,15 +73,19 @@ public sealed class LauncherScene
         launch.launchLatestButton = launchButton;
         launch.launchLatestButtonText = launchButton.gameObject.GetComponentInChildren<TextMeshProUGUI>(true);
 
-        // Tabs: the button bar scrolls inside a mask (tab_SvContent.parent.parent), with arrows when too wide.
-        Set(ui, "tab_Previous", Ui("Tab_Previous", canvas, 20, 40, typeof(Button)));
-        Set(ui, "tab_SeparatorAfterPrevious", Ui("Tab_SeparatorAfterPrevious", canvas, 2, 40));
-        Transform tabMask = Ui("Tab_Mask", canvas, 700, 40).transform;
+        // Tabs: the button bar scrolls inside a mask (tab_SvContent.parent.parent) stretched over the 700 wide
+        // bar, with arrows when too wide.
+        Transform tabBar = Ui("Tab_Bar", canvas, 700, 40).transform;
+        Set(ui, "tab_Previous", Ui("Tab_Previous", tabBar, 20, 40, typeof(Button)));
+        Set(ui, "tab_SeparatorAfterPrevious", Ui("Tab_SeparatorAfterPrevious", tabBar, 2, 40));
+        RectTransform tabMask = (RectTransform)Ui("Tab_Mask", tabBar, 0, 0).transform;
+        tabMask.anchorMin = new Vector2(0, 0);
+        tabMask.anchorMax = new Vector2(1, 1);
         scene.TabBar = Ui("Tab_Content", Ui("Tab_Viewport", tabMask, 700, 40).transform, 0, 40,
             typeof(CB_ResizeContainerWithChildAmount_Tabs)).transform;
         Set(ui, "tab_SvContent", scene.TabBar);
-        Set(ui, "tab_SeparatorBeforeNext", Ui("Tab_SeparatorBeforeNext", canvas, 2, 40));
-        Set(ui, "tab_Next", Ui("Tab_Next", canvas, 20, 40, typeof(Button)));
+        Set(ui, "tab_SeparatorBeforeNext", Ui("Tab_SeparatorBeforeNext", tabBar, 2, 40));
+        Set(ui, "tab_Next", Ui("Tab_Next", tabBar, 20, 40, typeof(Button)));
         Set(ui, "tab_ButtonPrefab", TextTemplate("TabButton", 150, 40, typeof(Image), typeof(Button)));
         Set(ui, "tab_SeparatorPrefab", Template("TabSeparator", 2, 40));
         Set(ui, "tab_On", new Color(1f, 0.6f, 0f, 1f));

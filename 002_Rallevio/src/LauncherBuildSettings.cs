@@ -56,12 +56,10 @@ public class LauncherBuildSettings : ScriptableObject
         string json = JsonUtility.ToJson(quamezoParameter);
         var data = new System.Text.UTF8Encoding().GetBytes(json);
         webRequest.ContentLength = data.Length;
-        // The body is written before the try, so a failure while sending it escapes this method
-        // and the config file is not updated.
-        webRequest.GetRequestStream().Write(data, 0, data.Length);
 
         try
         {
+            webRequest.GetRequestStream().Write(data, 0, data.Length);
             using (var resp = (HttpWebResponse)webRequest.GetResponse())
             {
                 Debug.Log("Publish Response: " + (int)resp.StatusCode + ", " + resp.StatusDescription);
@@ -76,7 +74,7 @@ public class LauncherBuildSettings : ScriptableObject
         }
 
         string[] folders = null;
-        string location = System.Environment.CurrentDirectory + @"\Assets";
+        string location = System.Environment.CurrentDirectory + "/Assets";
         string textFileLocation = @"/QuamezoLauncher_Config.txt";
 
         try

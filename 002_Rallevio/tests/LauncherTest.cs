@@ -52,7 +52,7 @@ public abstract class LauncherTest : IAsyncLifetime
     protected static bool Run(Func<bool> condition, double seconds = 15) => Host.RunUntil(condition, seconds);
     protected static bool Logged(string text) => Host.Logs.Any(line => line.Contains(text));
     /// <summary>Waits until the launcher has met the site and loaded its tabs (the first one's title shows).</summary>
-    protected static bool RunUntilTabsShown() => Run(() => Screen.Contains("Text_TabTitle \"NEWS\""));
+    protected static bool RunUntilTabsShown() => Run(() => Screen.Contains("Text_TabTitle \"ACTUALITÉS\""));
 
     public async Task DisposeAsync()
     {
