@@ -381,8 +381,12 @@ public class LauncherUI : MonoBehaviour
             rectSvMask.offsetMax = new Vector2(0, rectSvMask.offsetMax.y);
         }
 
-        // First() throws if no tab was built, for example when every tab type was unknown; the
-        // first tab is opened and highlighted by default.
+        // With no tab built, for example when every tab type was unknown, nothing is opened;
+        // otherwise the first tab is opened and highlighted by default.
+        if (tabsNamesAndContentType.Count == 0)
+        {
+            yield break;
+        }
         KeyValuePair<string, GameObject> kvp = tabsNamesAndContentType.First();
         kvp.Value.SetActive(true);
         tabContentTitleText.text = kvp.Key.ToUpper();
@@ -536,6 +540,10 @@ public class LauncherUI : MonoBehaviour
                         }
                         mediasLoaded++;
                     }
+                    else
+                    {
+                        mediasLoaded++;
+                    }
                 }
             })
             .Catch(ex =>
@@ -557,8 +565,7 @@ public class LauncherUI : MonoBehaviour
         // an empty list or an error bumps both counters to 1; without that the coroutine would
         // wait forever.
         yield return new WaitUntil(() => mediasAmount > 0);
-        // Only "video" and "image" entries increment mediasLoaded, so a media of any other type
-        // leaves mediasLoaded below mediasAmount and this wait never ends.
+        // Every media increments mediasLoaded once, whatever its type, so this wait ends.
         yield return new WaitUntil(() => mediasLoaded == mediasAmount);
         SetMediaSlideshow();
         yield return new WaitForEndOfFrame();
@@ -588,6 +595,8 @@ public class LauncherUI : MonoBehaviour
                     Debug.Log("Error on get DownloadHandlerTexture: " + e);
                     myTexture = new Texture2D(500, 500);
                     ImageConversion.LoadImage(myTexture, response.Request.downloadHandler.data, true);
+                    image.sprite = Sprite.Create(myTexture, new Rect(0.0f, 0.0f, myTexture.width, myTexture.height), new Vector2(0.5f, 0.5f), 100.0f, 1, SpriteMeshType.FullRect, Vector4.zero, false);
+                    image.transform.Find("Image_Loader").gameObject.SetActive(false);
                 }
             })
             .Catch(ex =>

@@ -488,7 +488,8 @@ public class LauncherUpdateManager : MonoBehaviour
 
     /// <summary>
     /// Starts the updater with this process id so it can wait for the launcher to exit, then quits.
-    /// Quit happens even when the start throws; it is skipped only when the updater exe is missing.
+    /// Quit happens even when the start throws; when the updater exe is missing the launcher carries
+    /// on without updating.
     /// </summary>
     private void LaunchUpdater(string manifestUrl)
     {
@@ -509,6 +510,7 @@ public class LauncherUpdateManager : MonoBehaviour
         if (!System.IO.File.Exists(updaterExe))
         {
             UnityEngine.Debug.LogError($"Updater not found: {updaterExe}");
+            CarryOnNormalLauncherBehavior();
             return;
         }
 
@@ -964,6 +966,8 @@ public class LauncherUpdateManager : MonoBehaviour
         {
             action(true, webRequest.responseCode, string.Empty);
         }
+
+        webRequest.Dispose();
     }
 
     private void DisplayError(int errorCode, string errorMsg)

@@ -85,6 +85,19 @@ public class StartupTests : LauncherTest
     }
 
     [Fact]
+    public async Task L3_OtherLauncherVersion_WithoutTheUpdater_CarriesOn()
+    {
+        Data["launcherVersion"] = "202701010000";
+        await Start();
+        // The updater's download fails, so there is no updater to hand over to.
+        Environment.SetEnvironmentVariable("UNITY_STUB_URL_MAP", $"{BackendUrl}/files/updater.zip={BackendUrl}/files/none.zip;"
+            + Environment.GetEnvironmentVariable("UNITY_STUB_URL_MAP"));
+        Assert.True(Run(() => Logged("Updater not found")));
+        Assert.True(RunUntilTabsShown());
+        Assert.False(Host.QuitRequested);
+    }
+
+    [Fact]
     public async Task L4_VersionsAndNetworkCheck_ShowTheLaunchButton()
     {
         string config = Path.Combine(LocalAppData, "Quamezo", "Quamezo_Data", "StreamingAssets", "Configuration", "Quamezo_Config.txt");
