@@ -113,10 +113,10 @@ public class LauncherUpdateManager : MonoBehaviour
             installedUpdaterFolder,
             "Quamezo-LauncherUpdater.exe");
 
-        // Step 1 - get updater manifest from backend
+        // Get updater manifest from backend
         Rallevio.Backend.GetUpdaterManifest().Then(delegate (Rallevio.Backend.UpdaterManifest manifest)
         {
-            // 1. if Launcher Updater is not installed, install it before everything
+            // If Launcher Updater is not installed, install it before everything
             if (!File.Exists(updaterExe))
             {
                 // =========================================================================================================
@@ -134,12 +134,12 @@ public class LauncherUpdateManager : MonoBehaviour
                 if (!string.IsNullOrEmpty(currentUpdaterVersion))
                 {
                     // remove dots from current updater version
-                    string buildNumber_LauncherUpdater_url = currentUpdaterVersion.Replace(".", "");
+                    string buildNumber_LauncherUpdater = currentUpdaterVersion.Replace(".", "");
 
-                    UnityEngine.Debug.LogError("LauncherUpdater Version on database: " + manifest.version + " vs current Version: " + buildNumber_LauncherUpdater_url);
+                    UnityEngine.Debug.LogError("LauncherUpdater Version on database: " + manifest.version + " vs current Version: " + buildNumber_LauncherUpdater);
 
                     // compare current updater version of the build from the online database
-                    if (string.Compare(manifest.version, buildNumber_LauncherUpdater_url) == 0)
+                    if (string.Compare(manifest.version, buildNumber_LauncherUpdater) == 0)
                     {
                         UnityEngine.Debug.LogError("LauncherUpdater version on database is lower, so do nothing");
                         waittingForUpdater = false;
@@ -357,10 +357,7 @@ public class LauncherUpdateManager : MonoBehaviour
         var subfolders = new string[] { };
 
         string targetAppName = "/QuamezoLauncher_Config.txt";
-        string appPath = "";
-
-        appPath = Application.dataPath;
-        targetAppName = "/QuamezoLauncher_Config.txt";
+        string appPath = Application.dataPath;
 
         try
         {
@@ -505,7 +502,7 @@ public class LauncherUpdateManager : MonoBehaviour
         string currentLauncherFolder = GetLauncherInstallFolder();
 
         string currentLanguageCode = LocalizationSettings.SelectedLocale.Identifier.Code;
-        // Launch updater updater
+        // Launch updater
         // The updater will wait for this process to exit.
         if (!System.IO.File.Exists(updaterExe))
         {
@@ -729,11 +726,11 @@ public class LauncherUpdateManager : MonoBehaviour
     /// </summary>
     private bool IsAlreadyRunning(string processName)
     {
-        Process[] localByName = Process.GetProcesses();
+        Process[] processes = Process.GetProcesses();
 
         bool accessExceptionFound = false;
 
-        foreach (Process p in localByName)
+        foreach (Process p in processes)
         {
             try
             {
