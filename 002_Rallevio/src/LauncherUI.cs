@@ -279,9 +279,9 @@ public class LauncherUI : MonoBehaviour
                     {
                         foreach (Rallevio.Backend.LinkContent link in links)
                         {
-                            GameObject prefab_ = Instantiate(singleLinkPrefab, prefab.transform);
-                            prefab_.GetComponentInChildren<TextMeshProUGUI>().text = link.title;
-                            prefab_.GetComponent<SingleLinkButton>().buttonURL = link.url;
+                            GameObject singleLink = Instantiate(singleLinkPrefab, prefab.transform);
+                            singleLink.GetComponentInChildren<TextMeshProUGUI>().text = link.title;
+                            singleLink.GetComponent<SingleLinkButton>().buttonURL = link.url;
                         }
                         prefab.GetComponent<ResizeContainerWithChildAmount_TabContent>().GetChildrensAndResize();
                     })
@@ -297,10 +297,10 @@ public class LauncherUI : MonoBehaviour
                     {
                         foreach (Rallevio.Backend.LinkContent link in links)
                         {
-                            GameObject prefab_ = Instantiate(singleTutoPrefab, prefab.transform);
-                            prefab_.transform.Find("Text (TMP)_TutoTitle").GetComponent<TextMeshProUGUI>().text = link.title;
-                            prefab_.transform.Find("Text (TMP)_TutoContent").GetComponent<TextMeshProUGUI>().text = link.text;
-                            prefab_.GetComponent<SingleLinkButton>().buttonURL = link.url;
+                            GameObject singleTuto = Instantiate(singleTutoPrefab, prefab.transform);
+                            singleTuto.transform.Find("Text (TMP)_TutoTitle").GetComponent<TextMeshProUGUI>().text = link.title;
+                            singleTuto.transform.Find("Text (TMP)_TutoContent").GetComponent<TextMeshProUGUI>().text = link.text;
+                            singleTuto.GetComponent<SingleLinkButton>().buttonURL = link.url;
                         }
                         prefab.GetComponent<ResizeContainerWithChildAmount_TabContent>().GetChildrensAndResize();
                     })
