@@ -167,13 +167,11 @@ namespace Rallevio
         /// </summary>
         public static IPromise<ResponseHelper> DownloadMediaImage(int mediaId)
         {
-            var dh = new DownloadHandlerTexture(true);
-
             return RestClient.Get(new RequestHelper
             {
                 Uri = LauncherRootUrl + "medias/image/" + mediaId,
                 Headers = DefaultHeaders,
-                DownloadHandler = dh
+                DownloadHandler = new DownloadHandlerTexture(true)
             });
         }
 
